@@ -1,0 +1,4 @@
+namespace BRINOVIA.Revit.Core.Render
+{
+    public enum RenderState { Idle, Prompting, Submitting, Rendering, Done, Failed, Cancelled }
+}
