@@ -23,7 +23,26 @@ namespace BRINOVIA.Revit.Tests
         public readonly ServerFixture Server = new ServerFixture();
         public readonly string Bin = Path.GetDirectoryName(typeof(HostFixture).Assembly.Location);
         public HostForm Host;
-        readonly Thread _thread;
+        static Form _keeper;
+
+        static Form Keeper
+        {
+            get
+            {
+                if (_keeper != null) return _keeper;
+                var made = new ManualResetEventSlim();
+                var t = new Thread(() =>
+                {
+                    _keeper = new Form { ShowInTaskbar = false, Opacity = 0, Size = new System.Drawing.Size(1, 1) };
+                    _keeper.Load += (s, e) => made.Set();
+                    Application.Run(_keeper);
+                }) { IsBackground = true };
+                t.SetApartmentState(ApartmentState.STA);
+                t.Start();
+                made.Wait(30000);
+                return _keeper;
+            }
+        }
 
         public HostFixture() : this(null) { }
 
@@ -32,24 +51,22 @@ namespace BRINOVIA.Revit.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Server.Dir, "config"));
             Environment.SetEnvironmentVariable("BRINOVIA_API_BASE", Server.Server.BaseUrl);
             Environment.SetEnvironmentVariable("BRINOVIA_WEB_BASE", Server.Server.BaseUrl);
-            // Stand-ins for the desktop's browser and Notepad: each records what it was asked to open.
+            // A stand-in for Notepad: it records what it was asked to open.
             var tools = Directory.CreateDirectory(Path.Combine(Server.Dir, "tools")).FullName;
-            foreach (var t in new[] { "xdg-open", "notepad.exe" })
+            foreach (var t in new[] { "notepad.exe" })
             {
                 File.WriteAllText(Path.Combine(tools, t), "#!/bin/sh\necho \"$@\" >> \"" + Path.Combine(tools, "opened.txt") + "\"\n");
                 System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(tools, t) + "\"").WaitForExit();
             }
             Environment.SetEnvironmentVariable("PATH", tools + ":" + Environment.GetEnvironmentVariable("PATH"));
+            // One UI thread for the whole test run, as Revit has: each fixture opens a new Revit window on it.
             var ready = new ManualResetEventSlim();
-            _thread = new Thread(() =>
+            Keeper.Invoke((MethodInvoker)(() =>
             {
                 Host = new HostForm(Path.Combine(Bin, "BRINOVIA.addin"), model);
                 Host.Shown += (s, e) => ready.Set();
-                Application.Run(Host);
-            });
-            _thread.SetApartmentState(ApartmentState.STA);
-            _thread.IsBackground = true;
-            _thread.Start();
+                Host.Show();
+            }));
             Assert.True(ready.Wait(30000), "the Revit stand-in did not start");
             Ui(() => { });
         }
@@ -61,7 +78,7 @@ namespace BRINOVIA.Revit.Tests
         public Document Doc => Ui(() => Host.Doc);
 
         /// <summary>Presses a button without waiting, for commands that open a modal dialog.</summary>
-        public void PressLater(string name) => Host.BeginInvoke((MethodInvoker)(() => Host.Press(name)));
+        public void PressLater(string name) => Host.Post(() => Host.Press(name));
 
         /// <summary>Signs the add-in in the way SignInForm does: the code the server printed, then OnSignedIn.</summary>
         public void SignIn(string email = "ann@studio.test")
@@ -106,8 +123,17 @@ namespace BRINOVIA.Revit.Tests
 
         public void Dispose()
         {
-            try { Ui(() => Host.Close()); } catch (Exception) { }
-            _thread.Join(10000);
+            try
+            {
+                // Dialogs first (each closes its own modal loop), then Revit.
+                for (int i = 0; i < 5 && Ui(() => Application.OpenForms.OfType<Form>().Any(x => x != Host && x != _keeper)); i++)
+                {
+                    Host.Post(() => { foreach (var x in Application.OpenForms.OfType<Form>().Where(x => x != Host && x != _keeper).ToList()) x.Close(); });
+                    Thread.Sleep(200);
+                }
+                Ui(() => Host.Close());
+            }
+            catch (Exception) { }
             Server.Dispose();
         }
     }

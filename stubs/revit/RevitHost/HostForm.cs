@@ -30,6 +30,8 @@ namespace RevitHost
         readonly Dictionary<PushButton, Button> _buttons = new Dictionary<PushButton, Button>();
         readonly List<IExternalApplication> _addins = new List<IExternalApplication>();
         bool _refreshing;
+        /// <summary>Queues work on the UI thread.</summary>
+        public readonly Action<Action> Post;
 
         public RevitApplication App { get; } = new RevitApplication();
         public UIApplication UIApp { get; }
@@ -62,7 +64,9 @@ namespace RevitHost
                 if (!_refreshing) UIApp.ActiveUIDocument?.Selection.SetElementIds(_elements.SelectedItems.OfType<Item>().Select(i => i.Element.Id).ToList());
             };
             // Revit's API thread is its UI thread: external events run here, one at a time.
-            ExternalEvent.Host = h => BeginInvoke((MethodInvoker)(() => Guarded(() => { h.Execute(UIApp); RefreshModel(); })));
+            var ui = System.Threading.SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
+            Post = a => ui.Post(_ => { if (!IsDisposed) a(); }, null);
+            ExternalEvent.Host = h => Post(() => Guarded(() => { h.Execute(UIApp); RefreshModel(); }));
             UIApp.ViewActivated += (s, e) => RefreshModel();
         }
 
@@ -121,7 +125,7 @@ namespace RevitHost
                     new ToolTip().SetToolTip(b, item.ToolTip ?? "");
                     if (item.LargeImage != null) { b.Image = item.LargeImage; b.TextImageRelation = TextImageRelation.ImageAboveText; }
                     b.Click += (s, e) => Press(item.Name);
-                    item.Changed += (s, e) => { if (!IsDisposed) BeginInvoke((MethodInvoker)(() => b.Text = item.ItemText)); };
+                    item.Changed += (s, e) => Post(() => b.Text = item.ItemText);
                     _buttons[item] = b;
                     flow.Controls.Add(b);
                 }
