@@ -59,7 +59,7 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Opens a saved model, or returns it when it is already open.</summary>
         public Document OpenDocumentFile(string path)
         {
-            var open = Documents.FirstOrDefault(x => string.Equals(Path.GetFullPath(x.PathName), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
+            var open = Documents.FirstOrDefault(x => x.PathName.Length > 0 && string.Equals(Path.GetFullPath(x.PathName), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
             if (open != null) return open;
             if (!File.Exists(path)) throw new Exceptions.InvalidOperationException("The file " + path + " does not exist.");
             var d = Document.Read(path);
