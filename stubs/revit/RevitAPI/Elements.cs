@@ -351,8 +351,8 @@ namespace Autodesk.Revit.DB
             return doc.Add(new Material { Name = name }).Id;
         }
 
-        internal override void Write(JsonObject o) { o["color"] = new JsonArray(_color.Red, _color.Green, _color.Blue); o["class"] = MaterialClass; o["transparency"] = Transparency; }
-        internal override void Read(JsonObject o) { _color = new Color((byte)o["color"][0], (byte)o["color"][1], (byte)o["color"][2]); MaterialClass = (string)o["class"]; Transparency = (int)o["transparency"]; }
+        internal override void Write(JsonObject o) { o["color"] = new JsonArray(_color.Red, _color.Green, _color.Blue); o["material_class"] = MaterialClass; o["transparency"] = Transparency; }
+        internal override void Read(JsonObject o) { _color = new Color((byte)o["color"][0], (byte)o["color"][1], (byte)o["color"][2]); MaterialClass = (string)o["material_class"]; Transparency = (int)o["transparency"]; }
     }
 
     public class Family : Element
