@@ -114,11 +114,11 @@ namespace BRINOVIA.Revit.Tests
         {
             await _f.SignInAsync();
             var loop = Loop();
-            loop.Start();
             _f.Server.ExpireAccessTokens();
             _f.Server.RevokeRefreshTokens();
-            await loop.TickAsync();
-            Assert.False(loop.Running);
+            loop.Start();
+            Assert.True(loop.Running);
+            Assert.True(HostFixture.Until(() => !loop.Running));
             Assert.False(_f.Settings.SignedIn);
         }
 
