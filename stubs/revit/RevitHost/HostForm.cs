@@ -117,8 +117,8 @@ namespace RevitHost
             _ribbon.Controls.Clear();
             foreach (var panel in UIControlled.Panels)
             {
-                var box = new GroupBox { Text = panel.Name, AutoSize = true, Height = 88 };
-                var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
+                var box = new GroupBox { Text = panel.Name, Width = 12 + 116 * panel.Items.Count, Height = 88 };
+                var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
                 foreach (var item in panel.Items.OfType<PushButton>())
                 {
                     var b = new Button { Text = item.ItemText, Width = 110, Height = 56, Tag = item };
