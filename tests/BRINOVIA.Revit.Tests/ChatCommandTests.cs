@@ -160,7 +160,9 @@ namespace BRINOVIA.Revit.Tests
             Assert.Equal("No element matched \"Dsek\"", none.Error);
             Assert.Equal("D1", (string)none.Candidates[0]["name"]);
             Assert.StartsWith("4 elements matched category \"Walls\"", Run("delete_component", "{\"target\":{\"tag\":\"Walls\"}}").Error);
-            Assert.Equal("Deleted 1 element: D1 (Desk: 1200 x 600)", Run("delete_component", "{\"target\":{\"name\":\"D1\"}}").Summary);
+            Assert.Equal("Nothing is selected in Revit", Run("delete_component", "{\"target\":{\"selection\":true}}").Error);
+            _f.Ui(() => _f.Host.Select(All<FamilyInstance>()[0].Id));
+            Assert.Equal("Deleted 1 element: D1 (Desk: 1200 x 600)", Run("delete_component", "{\"target\":{\"selection\":true}}").Summary);
             Assert.Empty(All<FamilyInstance>());
         }
 
