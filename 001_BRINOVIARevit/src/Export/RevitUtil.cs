@@ -20,10 +20,7 @@ namespace BRINOVIA.Revit.Export
             BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows,
         };
 
-        public static T Try<T>(Func<T> f, T fallback)
-        {
-            try { return f(); } catch (Exception) { return fallback; }
-        }
+        public static T Try<T>(Func<T> f, T fallback) => Infra.Guard.Try(f, fallback);
 
         public static string Id(Element e) => e == null ? "" : Id(e.Id);
         public static string Id(ElementId id) => id == null ? "" : id.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber => "2025";
         public string VersionBuild => "25.0.0.0 (stand-in)";
-        public string VersionName => "Autodesk Revit 2025 (stand-in)";
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
@@ -73,8 +72,6 @@ namespace Autodesk.Revit.ApplicationServices
     public class DocumentSet : IEnumerable<Document>
     {
         readonly List<Document> _docs = new List<Document>();
-        public int Size => _docs.Count;
-        public bool IsEmpty => _docs.Count == 0;
         internal void Add(Document d) => _docs.Add(d);
         internal void Remove(Document d) => _docs.Remove(d);
         public IEnumerator<Document> GetEnumerator() => _docs.ToList().GetEnumerator();

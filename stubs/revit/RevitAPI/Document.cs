@@ -435,11 +435,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type t) { _q = _q.Where(t.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory c) { _q = _q.Where(e => e.Bic == c); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { _q = _q.Where(e => !(e is ElementType)); return this; }
-        public FilteredElementCollector WhereElementIsElementType() { _q = _q.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WherePasses(ElementFilter f) { _q = _q.Where(f.Passes); return this; }
         public IList<Element> ToElements() => _q.ToList();
-        public ICollection<ElementId> ToElementIds() => _q.Select(e => e.Id).ToList();
-        public Element FirstElement() => _q.FirstOrDefault();
         public IEnumerator<Element> GetEnumerator() => _q.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -499,18 +496,15 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         readonly Document _doc;
-        readonly string _name;
         UndoScope _scope;
         FailureHandlingOptions _options = new FailureHandlingOptions();
         TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public Transaction(Document doc, string name) { _doc = doc; _name = name; }
-        public string GetName() => _name;
+        public Transaction(Document doc, string name) { _doc = doc; }
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions o) => _options = o;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => _status;
 
         public TransactionStatus Start()
         {
@@ -560,15 +554,6 @@ namespace Autodesk.Revit.DB
             _doc.Scopes.Add(_scope);
             return _status = TransactionStatus.Started;
         }
-
-        public TransactionStatus Assimilate()
-        {
-            _doc.Scopes.Remove(_scope);
-            _doc.Scopes.LastOrDefault()?.Undo.AddRange(_scope.Undo);
-            return _status = TransactionStatus.Committed;
-        }
-
-        public TransactionStatus Commit() => Assimilate();
 
         public TransactionStatus RollBack()
         {

@@ -59,7 +59,6 @@ namespace Autodesk.Revit.DB
     public static class SpecTypeId
     {
         public static readonly ForgeTypeId Length = new ForgeTypeId("autodesk.spec.aec:length");
-        public static readonly ForgeTypeId Number = new ForgeTypeId("autodesk.spec:number");
         public static readonly ForgeTypeId Currency = new ForgeTypeId("autodesk.spec.aec:currency");
         public static class String { public static readonly ForgeTypeId Text = new ForgeTypeId("autodesk.spec:string"); }
         public static class Boolean { public static readonly ForgeTypeId YesNo = new ForgeTypeId("autodesk.spec:bool"); }
@@ -144,7 +143,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Parameter> _list;
         internal ParameterSet(List<Parameter> list) { _list = list; }
-        public int Size => _list.Count;
         public IEnumerator<Parameter> GetEnumerator() => _list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -185,7 +183,6 @@ namespace Autodesk.Revit.DB
             Id = new ElementId((long)kv.Key), Name = kv.Value, Bic = kv.Key,
             CategoryType = Category.ModelCategories.Contains(kv.Key) ? CategoryType.Model : CategoryType.Internal,
         }).ToList();
-        public int Size => List.Count;
         public IEnumerator<Category> GetEnumerator() => List.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -400,7 +397,6 @@ namespace Autodesk.Revit.DB
         public override Location Location => Loc;
         public FamilySymbol Symbol => Document?.GetElement(TypeIdValue) as FamilySymbol;
         public Element SuperComponent => null;
-        public Level Host => null;
         /// <summary>The room whose enclosure holds the instance's point, on its level.</summary>
         public Architecture.Room Room => Document?.Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.LevelIdValue == LevelIdValue && r.Box != null
             && Loc.Point.X >= r.Box[0] && Loc.Point.X <= r.Box[2] && Loc.Point.Y >= r.Box[1] && Loc.Point.Y <= r.Box[3]);
@@ -597,7 +593,6 @@ namespace Autodesk.Revit.DB
         internal ElementId ViewId = ElementId.InvalidElementId;
         internal XYZ Point = XYZ.Zero;
         public ImageInstance() { Bic = BuiltInCategory.OST_RasterImages; }
-        public ElementId OwnerViewId => ViewId;
 
         public static ImageInstance Create(Document doc, View view, ElementId typeId, ImagePlacementOptions options)
         {

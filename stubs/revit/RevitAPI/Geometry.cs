@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : Multiply(1 / l); }
         public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) < 1e-9;
+        internal bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) < 1e-9;
         public override string ToString() => "(" + X + ", " + Y + ", " + Z + ")";
     }
 
@@ -62,7 +62,6 @@ namespace Autodesk.Revit.DB
     public abstract class Curve : GeometryObject
     {
         public abstract XYZ GetEndPoint(int i);
-        public double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
         internal abstract Curve Transformed(Func<XYZ, XYZ> f);
     }
 
@@ -76,7 +75,6 @@ namespace Autodesk.Revit.DB
             return new Line(a, b);
         }
         public override XYZ GetEndPoint(int i) => i == 0 ? _a : _b;
-        public XYZ Direction => (_b - _a).Normalize();
         internal override Curve Transformed(Func<XYZ, XYZ> f) => new Line(f(_a), f(_b));
     }
 

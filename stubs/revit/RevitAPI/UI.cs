@@ -142,8 +142,8 @@ namespace Autodesk.Revit.UI
             return Activate(doc);
         }
 
-        internal void RaiseViewActivated(Document d, View previous, View current) =>
-            Application.Raise(_ => ViewActivated?.Invoke(this, new Events.ViewActivatedEventArgs(d, previous, current)));
+        internal void RaiseViewActivated(Document d) =>
+            Application.Raise(_ => ViewActivated?.Invoke(this, new Events.ViewActivatedEventArgs(d)));
     }
 
     public class UIDocument
@@ -162,10 +162,9 @@ namespace Autodesk.Revit.UI
             {
                 if (value == null || value.Document != Document || value.IsTemplate) throw new Exceptions.ArgumentException("The view cannot be made active.");
                 if (Document.IsModifiable) throw new Exceptions.InvalidOperationException("The active view cannot change while a transaction is open.");
-                var previous = _active;
                 _active = value;
                 if (!_opened.Contains(value)) _opened.Add(value);
-                _app.RaiseViewActivated(Document, previous, value);
+                _app.RaiseViewActivated(Document);
             }
         }
 
@@ -178,11 +177,7 @@ namespace Autodesk.Revit.UI
             if (els.Count == 0) throw new Exceptions.ArgumentException("No elements to show.");
             if (ActiveView == null || !els.All(ActiveView.Shows))
                 ActiveView = Document.Elements.OfType<View3D>().FirstOrDefault(v => els.All(v.Shows)) ?? ActiveView;
-            ZoomedTo = ids.ToList();
         }
-
-        /// <summary>The elements the last ShowElements fitted into the view.</summary>
-        public IList<ElementId> ZoomedTo { get; private set; } = new List<ElementId>();
 
         public IList<UIView> GetOpenUIViews() => _opened.Where(v => v.IsValidObject).Select(v => new UIView(v.Id)).ToList();
     }
@@ -215,8 +210,6 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
-        public bool IsPending => _pending == 1;
-
         public ExternalEventRequest Raise()
         {
             var host = Host;
@@ -233,8 +226,6 @@ namespace Autodesk.Revit.UI
             public void Execute(UIApplication app) { System.Threading.Interlocked.Exchange(ref _e._pending, 0); _e._handler.Execute(app); }
             public string GetName() => _e._handler.GetName();
         }
-
-        public void Dispose() { }
     }
 }
 
@@ -253,9 +244,7 @@ namespace Autodesk.Revit.UI.Events
     public class ViewActivatedEventArgs : EventArgs
     {
         public Document Document { get; }
-        public View PreviousActiveView { get; }
-        public View CurrentActiveView { get; }
-        internal ViewActivatedEventArgs(Document d, View previous, View current) { Document = d; PreviousActiveView = previous; CurrentActiveView = current; }
+        internal ViewActivatedEventArgs(Document d) { Document = d; }
     }
 }
 
