@@ -339,7 +339,19 @@ namespace BrinoviaServerStub
                 File.WriteAllBytes(Path.Combine(dir, Path.GetFileName(f.FileName)), f.Bytes);
                 bytes += f.Bytes.Length;
             }
-            Print("Sync " + sync + " of " + form.Field("model_name") + " (" + form.Field("trigger") + "): " + form.Files.Count + " file(s), " + bytes + " bytes in " + dir);
+            // scene_name[file] and document_name[file] are kept beside the sync's folder as <sync>.json.
+            var names = new JsonObject();
+            foreach (var p in form.Parts.Where(p => p.FileName == null && p.Name.EndsWith("]") && p.Name.Contains("_name[")))
+            {
+                int i = p.Name.IndexOf('[');
+                var file = p.Name.Substring(i + 1, p.Name.Length - i - 2);
+                if (!(names[file] is JsonObject o)) names[file] = o = new JsonObject();
+                o[p.Name.Substring(0, i)] = Encoding.UTF8.GetString(p.Bytes);
+            }
+            File.WriteAllText(dir + ".json", names.ToJsonString());
+            string Names(string key) => string.Join(", ", names.Select(kv => (string)kv.Value[key]).Where(n => n != null).Distinct());
+            Print("Sync " + sync + " of " + form.Field("model_name") + " (" + form.Field("trigger") + "): " + form.Files.Count + " file(s), " + bytes + " bytes in " + dir
+                  + "\n  scenes: " + Names("scene_name") + "; documents: " + Names("document_name"));
             return new JsonObject { ["sync_uuid"] = sync, ["files"] = form.Files.Count, ["bytes"] = bytes };
         }
 

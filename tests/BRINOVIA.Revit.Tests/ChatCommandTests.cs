@@ -125,6 +125,7 @@ namespace BRINOVIA.Revit.Tests
         {
             Assert.Contains("must be an https:// link", Run("place_component", "{\"source\":\"http://127.0.0.1/lamp.rfa\"}").Error);
             Assert.Contains("only place Revit families (.rfa)", Run("place_component", "{\"source\":\"https://assets.test/lamp.obj\"}").Error);
+            Assert.Contains("\"Floor Lamp.obj\" is not one", Run("place_component", "{\"source\":\"https://assets.test/Floor%20Lamp.obj\"}").Error);
             // The stand-in server can't serve https: the executor takes over where the download leaves the file.
             var rfa = Path.Combine(_f.Server.Dir, "Lamp.rfa");
             File.WriteAllText(rfa, "{\"category\":\"Lighting Fixtures\",\"instance_material\":true,\"types\":[{\"name\":\"Small\",\"width\":1,\"depth\":1,\"height\":2},{\"name\":\"Tall\",\"height\":5}]}");

@@ -71,7 +71,7 @@ namespace BRINOVIA.Revit.Tests
         public void SyncNowSendsTheModelFilesWithASidecarThatMatchesIt()
         {
             Setup(link: true);
-            _f.Ui(() => _f.Host.Press("brinovia_sync"));
+            _f.PressLater("brinovia_sync");
             var form = _f.WaitForForm<ProgressForm>();
             Assert.True(HostFixture.Until(() => _f.Ui(() => form.Finished), 30000));
             Assert.Contains("Done. 8 file(s) are on your BRINOVIA project.", _f.Ui(() => form.LogText));
@@ -88,6 +88,10 @@ namespace BRINOVIA.Revit.Tests
             Assert.Equal("House", (string)glb["scenes"][0]["name"]);
             Assert.Contains(glb["materials"].AsArray(), m => (string)m["name"] == "Oak");
             Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(dir, "sheets.pdf")));
+            Assert.Contains("scenes: {3D}, Level 1, Level 2; documents: Sheets", _f.Server.Printed);
+            var names = JsonNode.Parse(File.ReadAllText(dir + ".json"));
+            Assert.Equal("Level 1", (string)names["view_level-1.png"]["scene_name"]);
+            Assert.Equal("Level 2", (string)names["plan_level-2.dwg"]["scene_name"]);
         }
 
         [Fact]

@@ -145,7 +145,7 @@ namespace BRINOVIA.Revit.Remote
                 throw new CommandFailure("source.asset_url must be an https:// link to a Revit family (.rfa).");
             // The name comes from the URL path only, so query strings and fragments cannot change
             // the extension check.
-            string name = System.IO.Path.GetFileName(new Uri(url).AbsolutePath);
+            string name = System.IO.Path.GetFileName(Uri.UnescapeDataString(new Uri(url).AbsolutePath));
             if (string.IsNullOrEmpty(name) || !name.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase))
                 throw new CommandFailure("Revit can only place Revit families (.rfa). \"" + (string.IsNullOrEmpty(name) ? url : name)
                                          + "\" is not one; load other formats into a family in Revit first.");

@@ -161,6 +161,12 @@ namespace BRINOVIA.Revit.Core.Api
                 new KeyValuePair<string, string>("model_path_hash", bundle.PathHash),
                 new KeyValuePair<string, string>("revit_version", bundle.RevitVersion),
             };
+            // Each file's scene or document name travels beside it, keyed by its file name.
+            foreach (var f in bundle.Files)
+            {
+                if (f.SceneName != null) fields.Add(new KeyValuePair<string, string>("scene_name[" + f.FileName + "]", f.SceneName));
+                if (f.DocumentName != null) fields.Add(new KeyValuePair<string, string>("document_name[" + f.FileName + "]", f.DocumentName));
+            }
             var files = bundle.Files.Select(f => new MultipartFile { Field = f.Role, FileName = f.FileName, Path = f.Path }).ToList();
             var j = await CallAsync(session, "POST", "/projects/" + Uri.EscapeDataString(projectUuid) + "/syncs",
                 fields: fields, files: files, ct: ct).ConfigureAwait(false);
