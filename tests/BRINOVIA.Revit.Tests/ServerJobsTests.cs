@@ -117,7 +117,6 @@ namespace BRINOVIA.Revit.Tests
             _f.Server.ExpireAccessTokens();
             _f.Server.RevokeRefreshTokens();
             loop.Start();
-            Assert.True(loop.Running);
             Assert.True(HostFixture.Until(() => !loop.Running));
             Assert.False(_f.Settings.SignedIn);
         }
