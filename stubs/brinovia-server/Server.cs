@@ -341,13 +341,8 @@ namespace BrinoviaServerStub
             }
             // scene_name[file] and document_name[file] are kept beside the sync's folder as <sync>.json.
             var names = new JsonObject();
-            foreach (var p in form.Parts.Where(p => p.FileName == null && p.Name.EndsWith("]") && p.Name.Contains("_name[")))
-            {
-                int i = p.Name.IndexOf('[');
-                var file = p.Name.Substring(i + 1, p.Name.Length - i - 2);
-                if (!(names[file] is JsonObject o)) names[file] = o = new JsonObject();
-                o[p.Name.Substring(0, i)] = Encoding.UTF8.GetString(p.Bytes);
-            }
+            foreach (var f in form.Files)
+                names[f.FileName] = new JsonObject { ["scene_name"] = form.Field("scene_name[" + f.FileName + "]"), ["document_name"] = form.Field("document_name[" + f.FileName + "]") };
             File.WriteAllText(dir + ".json", names.ToJsonString());
             string Names(string key) => string.Join(", ", names.Select(kv => (string)kv.Value[key]).Where(n => n != null).Distinct());
             Print("Sync " + sync + " of " + form.Field("model_name") + " (" + form.Field("trigger") + "): " + form.Files.Count + " file(s), " + bytes + " bytes in " + dir
