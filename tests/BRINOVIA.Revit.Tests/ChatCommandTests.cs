@@ -178,6 +178,8 @@ namespace BRINOVIA.Revit.Tests
             Assert.Equal(450, _f.Ui(() => _f.Host.Doc.GetElement(All<FamilyInstance>()[0].GetTypeId()).get_Parameter(BuiltInParameter.ALL_MODEL_COST).AsDouble()));
             Assert.True(Run("set_attributes", "{\"target\":{\"tag\":\"Rooms\"},\"attributes\":{\"Name\":\"Studio\",\"Number\":\"7\"}}").Ok);
             Assert.Equal("7", All<Room>()[0].Number);
+            Assert.True(Run("set_attributes", "{\"target\":\"D1\",\"attributes\":{\"Elevation from Level\":\"30\"}}").Ok);
+            Assert.Equal(2.5, _f.Ui(() => All<FamilyInstance>()[0].get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM).AsDouble()));
             Assert.StartsWith("No parameter was set. \"D1 (Desk: 1200 x 600)\" has no parameter \"Colour\"", Run("set_attributes", "{\"target\":\"D1\",\"attributes\":{\"Colour\":\"red\"}}").Error);
         }
 

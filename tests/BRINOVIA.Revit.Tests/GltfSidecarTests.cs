@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -97,6 +98,10 @@ namespace BRINOVIA.Revit.Tests
             };
             var s = SidecarBuilder.Build(input);
             Assert.Equal("2026-01-02T03:04:05Z", (string)s["exported_at"]);
+            var was = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try { Assert.Equal("2026-01-02T03:04:05Z", (string)SidecarBuilder.Build(input)["exported_at"]); }
+            finally { CultureInfo.CurrentCulture = was; }
             Assert.Equal("L1", (string)s["levels"][0]["name"]);
             Assert.Equal(126.0, (double)s["levels"][1]["elevation_in"]);
             Assert.Equal(480.0, (double)s["rooms"][0]["perimeter_in"]);

@@ -1167,10 +1167,10 @@ namespace BRINOVIA.Revit.Remote
                 case StorageType.Double:
                 {
                     // Text with units (e.g. "2'8\"") first; a bare number is taken as inches for lengths.
-                    if (RevitUtil.Try(() => p.SetValueString(value), false)) break;
-                    if (!double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
-                        throw new InvalidOperationException("expects a number");
                     bool isLen = RevitUtil.Try(() => p.Definition.GetDataType() == SpecTypeId.Length, false);
+                    bool bare = double.TryParse((value ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d);
+                    if (!(isLen && bare) && RevitUtil.Try(() => p.SetValueString(value), false)) break;
+                    if (!bare) throw new InvalidOperationException("expects a number");
                     if (!p.Set(isLen ? Units.InchesToFeet(d) : d)) throw new InvalidOperationException("Revit refused the value");
                     break;
                 }

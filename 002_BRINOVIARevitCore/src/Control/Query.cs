@@ -220,7 +220,7 @@ namespace BRINOVIA.Revit.Core.Control
             {
                 // Only the pid and name branches reach this; the query comes from whichever key
                 // the target used.
-                var query = J.Str(J.Pick(t, "name", "pid", "id", "material"));
+                var query = J.Str(J.Pick(t, "name", "pid", "id", "element_id", "material"));
                 throw new CommandFailure("No element matched " + what, Candidates(rows, query));
             }
             // Several matches without all fail, listing at most MaxCandidates of them so the

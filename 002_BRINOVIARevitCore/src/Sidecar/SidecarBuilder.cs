@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using BRINOVIA.Revit.Core.Util;
@@ -50,7 +51,7 @@ namespace BRINOVIA.Revit.Core.Sidecar
             // placeholder timestamp. The time is converted to UTC first because the format appends
             // a literal Z.
             if (input.ExportedAt is { } t)
-                root["exported_at"] = t.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                root["exported_at"] = t.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
             // A missing model still yields a "model" object with null fields, so readers can rely
             // on the key being present.

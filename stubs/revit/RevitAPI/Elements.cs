@@ -113,7 +113,7 @@ namespace Autodesk.Revit.DB
         public bool Set(double v) => Put(StorageType.Double, v);
         public bool Set(ElementId v) => Put(StorageType.ElementId, v);
 
-        /// <summary>Text with units: lengths need a foot (') or inch (") mark; yes/no as Yes or No.</summary>
+        /// <summary>Text with units: lengths with a foot (') or inch (") mark, else in feet; yes/no as Yes or No.</summary>
         public bool SetValueString(string text)
         {
             var s = (text ?? "").Trim();
@@ -123,7 +123,9 @@ namespace Autodesk.Revit.DB
                 if (s.Equals("no", StringComparison.OrdinalIgnoreCase)) return Set(0);
                 return false;
             }
-            if (StorageType != StorageType.Double || Definition.DataType != SpecTypeId.Length || !(s.Contains("'") || s.Contains("\""))) return false;
+            if (StorageType != StorageType.Double || Definition.DataType != SpecTypeId.Length) return false;
+            // A bare number is in the project's length unit, feet.
+            if (!(s.Contains("'") || s.Contains("\""))) return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var ft) && Set(ft);
             double feet = 0;
             var parts = s.Replace("-", " ").Split(new[] { '\'' }, 2);
             string inchPart = s;
@@ -624,7 +626,8 @@ namespace Autodesk.Revit.DB.Architecture
             Text("Comments", BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
         }
 
-        public override string Name { get => get_Parameter(BuiltInParameter.ROOM_NAME).AsString(); set => get_Parameter(BuiltInParameter.ROOM_NAME).Set(value); }
+        /// <summary>As in Revit, the name followed by the number; the setter sets the name alone.</summary>
+        public override string Name { get => get_Parameter(BuiltInParameter.ROOM_NAME).AsString() + " " + Number; set => get_Parameter(BuiltInParameter.ROOM_NAME).Set(value); }
         public string Number { get => get_Parameter(BuiltInParameter.ROOM_NUMBER).AsString(); set => get_Parameter(BuiltInParameter.ROOM_NUMBER).Set(value); }
         public Level Level => Document?.GetElement(LevelIdValue) as Level;
         public double Area => Box == null ? 0 : (Box[2] - Box[0]) * (Box[3] - Box[1]);
