@@ -131,7 +131,7 @@ public static class Exporter
             input.Rooms.Add(new RoomDto
             {
                 Id = RevitUtil.Id(r),
-                Name = RevitUtil.Try(() => (r.get_Parameter(BuiltInParameter.ROOM_NAME).AsString() ?? "").Trim(), "") ?? "",
+                Name = RevitUtil.RoomName(r).Trim(),
                 Number = RevitUtil.Try(() => r.Number ?? "", "") ?? "",
                 Level = RevitUtil.Try(() => r.Level?.Name ?? "", "") ?? "",
                 AreaSqft = area,
