@@ -186,13 +186,13 @@ public static class Exporter
             if (fi.SuperComponent != null) continue; // nested joinery etc.
             componentTotal++;
             // Past the cap the loop continues rather than breaking, to finish the total count.
-            if (input.Components.Count >= 5000) continue;
+            if (input.Components.Count >= SidecarBuilder.MaxComponents) continue;
             input.Components.Add(Component(doc, fi));
         }
         // The count keeps running past the cap so the warning can report the real total; each
         // component over 5000 is counted but not collected.
-        if (componentTotal > 5000)
-            warnings.Add($"Model has {componentTotal} components; the sidecar lists the first {5000}");
+        if (componentTotal > SidecarBuilder.MaxComponents)
+            warnings.Add($"Model has {componentTotal} components; the sidecar lists the first {SidecarBuilder.MaxComponents}");
 
         return input;
     }

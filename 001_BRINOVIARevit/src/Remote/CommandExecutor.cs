@@ -38,7 +38,7 @@ namespace BRINOVIA.Revit.Remote
         List<ElementDescriptor> _rows;
         DB.View _screenshotView;
         string _screenshotPreset;
-        int _screenshotWidth = 1600;
+        int _screenshotWidth = CommandParams.ScreenshotWidth;
         readonly List<string> _warnings = new List<string>();
         readonly List<Action> _afterCommit = new List<Action>();
 
@@ -864,7 +864,7 @@ namespace BRINOVIA.Revit.Remote
             if (byType.Count == 1) return byType[0];
             if (byType.Count > 1)
                 throw new CommandFailure(byType.Count + " loaded types are called \"" + want + "\". Say which one as \"Family: Type\".",
-                    TargetResolver.Cands("definition", byType.Select(FamilyTypeName).Take(10)));
+                    TargetResolver.Cands("definition", byType.Select(FamilyTypeName).Take(Fuzzy.MaxCandidates)));
             throw new CommandFailure("No loaded family type matches \"" + want + "\". Load the family in Revit (Insert > Load Family) or pass source.asset_url to an .rfa.",
                 TargetResolver.Cands("definition", Fuzzy.Rank(all.Select(FamilyTypeName), want)));
         }

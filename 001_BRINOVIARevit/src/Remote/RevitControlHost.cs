@@ -118,7 +118,7 @@ namespace BRINOVIA.Revit.Remote
                     {
                         // A capture error leaves shot null, and ScreenshotPath is then returned as
                         // null.
-                        try { shot = ViewCapture.Export(udoc, view, 1600, path); }
+                        try { shot = ViewCapture.Export(udoc, view, CommandParams.ScreenshotWidth, path); }
                         catch (Exception) { /* best-effort */ }
                     }
                     return BrinoviaAddin.ModelName(udoc);

@@ -262,7 +262,7 @@ namespace BRINOVIA.Revit.Core.Control {
       var c = new ListComponentsParams { Query = (J.Str(p["query"]) ?? "").Trim() };
       if (p["limit"] != null) {
         long lim;
-        if (!J.IsInteger(p["limit"], out lim) || lim < 1 || lim > 1000) throw new CommandFailure("`limit` must be 1-1000.");
+        if (!J.IsInteger(p["limit"], out lim) || lim < 1 || lim > MaxListLimit) throw new CommandFailure("`limit` must be 1-1000.");
         c.Limit = (int)lim;
       }
       return c;

@@ -86,7 +86,7 @@ namespace BRINOVIA.Revit.Core.Control
         /// <summary>
         /// Pixels; the height is not set here.
         /// </summary>
-        public int Width = 1600;
+        public int Width = CommandParams.ScreenshotWidth;
     }
 
     public class SetCameraParams
@@ -181,7 +181,7 @@ namespace BRINOVIA.Revit.Core.Control
         /// <summary>
         /// The default caps a listing at 200 entries.
         /// </summary>
-        public int Limit = 200;
+        public int Limit = CommandParams.DefaultListLimit;
     }
 
     public class NewModelParams
