@@ -984,10 +984,10 @@ namespace BRINOVIA.Revit.Remote
 
             if (Math.Abs(rot) > 1e-9)
             {
-                var where0 = RevitUtil.LocationFt(inst) ?? pt;
+                var pivot = RevitUtil.LocationFt(inst) ?? pt;
                 // Rotation is about a vertical axis through the instance's own location, so it
                 // turns in place after any nudge.
-                ElementTransformUtils.RotateElement(_doc, inst.Id, Line.CreateBound(where0, where0 + XYZ.BasisZ), rot);
+                ElementTransformUtils.RotateElement(_doc, inst.Id, Line.CreateBound(pivot, pivot + XYZ.BasisZ), rot);
             }
 
             var name = p.Name;

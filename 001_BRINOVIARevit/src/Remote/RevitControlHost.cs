@@ -14,7 +14,7 @@ using Autodesk.Revit.UI;
 namespace BRINOVIA.Revit.Remote
 {
     /// <summary>
-    /// The Revit implementation of the Control layer's host port. BrinoviaControlService (Core) claims a command and calls
+    /// The Revit implementation of the Control layer's host port. ControlLoop (Core) claims a command and calls
     /// ExecuteAsync; everything Revit-specific happens here: the command runs through the external event pump on the
     /// Revit main thread, inside its own transaction ("BRINOVIA: <kind>", one Undo step).
     ///
@@ -108,20 +108,20 @@ namespace BRINOVIA.Revit.Remote
                 // is only logged, so the sync outcome is returned either way.
                 model = await BrinoviaAddin.Revit.Run("sync screenshot", app =>
                 {
-                    var udoc = app.ActiveUIDocument?.Document;
-                    if (udoc == null) return "the model";
+                    var doc = app.ActiveUIDocument?.Document;
+                    if (doc == null) return "the model";
                     var view = app.ActiveUIDocument!.ActiveView;
                     // If the active view cannot be captured, the model's default 3D view is used;
                     // when that is null too, no screenshot is taken.
-                    if (!RevitUtil.IsImageable(view)) view = RevitUtil.Default3DView(udoc);
+                    if (!RevitUtil.IsImageable(view)) view = RevitUtil.Default3DView(doc);
                     if (view != null)
                     {
                         // A capture error leaves shot null, and ScreenshotPath is then returned as
                         // null.
-                        try { shot = ViewCapture.Export(udoc, view, CommandParams.ScreenshotWidth, path); }
+                        try { shot = ViewCapture.Export(doc, view, CommandParams.ScreenshotWidth, path); }
                         catch (Exception) { /* best-effort */ }
                     }
-                    return BrinoviaAddin.ModelName(udoc);
+                    return BrinoviaAddin.ModelName(doc);
                 }, timeout: StartTimeout, ct: ct).ConfigureAwait(false);
             }
             catch (Exception ex) { BrinoviaAddin.Log.Warn("Sync screenshot failed: " + ex.Message); }
