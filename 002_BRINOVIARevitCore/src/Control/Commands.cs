@@ -94,7 +94,7 @@ namespace BRINOVIA.Revit.Core.Control
         public string Scene;
         public string View;
         public Pt? Eye, Target, Up;
-        /// {"query": "...", "scale": 1.5} fits the whole match inside the view.
+        /// A target such as {"name": "..."}; the view zooms to show every match.
         public JO LookAt;
         public bool? Perspective;
         /// Vertical field of view, degrees.
@@ -124,7 +124,7 @@ namespace BRINOVIA.Revit.Core.Control
 
     public class ReplaceMaterialParams
     {
-        /// {"query": "..."} matches by name, {"component": "cid"} the assets a singled-out component uses.
+        /// {"name"}, {"pid"}, {"tag"}, {"material"} or {"selection": true}, as for every target.
         public JO Target;
         public MaterialSpec Material;
         /// True rewrites the model's material itself; false (the default) only paints the instances matched by
@@ -137,13 +137,13 @@ namespace BRINOVIA.Revit.Core.Control
         public string Definition; // by name (resolved through the catalog) ...
         public string AssetUrl;   // ... or directly by URL when already known
         /// <summary>
-        /// The name chooses between At (with "point") and Anchor with Side and Gap (with
-        /// "anchored").
+        /// "at" places at At; "on_top_of", "next_to" (with Side and Gap) and "replace" place
+        /// against Anchor; "origin" when no position is given.
         /// </summary>
-        public string Mode;       // "point" | "anchored"
+        public string Mode;       // "at" | "on_top_of" | "next_to" | "replace" | "origin"
         public Pt? At;
-        public JO Anchor;         // {"query": ...} or {"component": ...}
-        public string Side = "right"; // "right" | "left" | "any"
+        public JO Anchor;         // a target: {"name": ...}, {"pid": ...}, ...
+        public string Side = "right"; // "right" | "left" | "front" | "back"
         /// <summary>
         /// Inches, like every Pt here, not the writer's feet or meters.
         /// </summary>
@@ -171,7 +171,7 @@ namespace BRINOVIA.Revit.Core.Control
 
     public class TargetParams
     {
-        public JO Target; // {"query": ...} or {"component": ...}
+        public JO Target; // {"name": ...}, {"pid": ...}, {"tag": ...}, {"material": ...} or {"selection": true}
         public bool All;
     }
 
