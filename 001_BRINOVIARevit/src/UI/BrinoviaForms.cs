@@ -60,7 +60,7 @@ namespace BRINOVIA.Revit.UI
                 if (c == null || c.IsDisposed) return;
                 // BeginInvoke queues the action without blocking; the form may close before it
                 // runs, so IsDisposed is checked again inside.
-                if (c.InvokeRequired) c.BeginInvoke((Delegate)(MethodInvoker)(() => { if (!c.IsDisposed) Safe(a); }));
+                if (c.InvokeRequired) c.BeginInvoke((MethodInvoker)(() => { if (!c.IsDisposed) Safe(a); }));
                 else Safe(a);
             }
             catch { }

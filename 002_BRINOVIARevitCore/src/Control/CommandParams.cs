@@ -172,7 +172,7 @@ namespace BRINOVIA.Revit.Core.Control {
       if (src is JsonValue) {
         var s = J.Str(src).Trim();
         src = s.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-          ? (JsonNode)new JsonObject { ["asset_url"] = s } : new JsonObject { ["definition"] = s };
+          ? new JsonObject { ["asset_url"] = s } : new JsonObject { ["definition"] = s };
       }
       var so = src as JsonObject;
       if (so == null) throw new CommandFailure("place_component needs source: {definition} (a loaded family type) or {asset_url} (.rfa)");

@@ -52,13 +52,12 @@ namespace BRINOVIA.Revit.Core.Control
         }
         public JsonObject Describe()
         {
-            var o = new JsonObject
+            return new JsonObject
             {
                 ["pid"] = Id, ["unique_id"] = UniqueId, ["name"] = Name,
                 ["definition"] = Family, ["type"] = Type,
                 ["tag"] = Category, ["level"] = Level, ["room"] = Room,
             };
-            return o;
         }
         public JsonObject Bounds()
         {
