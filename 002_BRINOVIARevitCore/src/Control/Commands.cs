@@ -175,6 +175,14 @@ namespace BRINOVIA.Revit.Core.Control
         public bool All;
     }
 
+    public class SetAttributesParams
+    {
+        public JO Target;
+        public bool All;
+        /// Parameter name (as sent) and its value as text; "" clears.
+        public List<KeyValuePair<string, string>> Attributes = new List<KeyValuePair<string, string>>();
+    }
+
     public class ListComponentsParams
     {
         public string Query = "";
@@ -206,6 +214,16 @@ namespace BRINOVIA.Revit.Core.Control
         public double? HeightIn;
         /// Wall type name, matching by substring; empty is the first wall type.
         public string WallType;
+    }
+
+    /// A floor outlined by its corners, inches with Z up like every other point here.
+    public class CreateFloorParams
+    {
+        public List<Pt> Points = new List<Pt>();
+        /// Level name to host on; null or "" is the first level.
+        public string Level;
+        /// Floor type name; null is the document's default floor type.
+        public string FloorType;
     }
 
     /// A room with its boundary computed from the model rather than drawn: the elements enclosing the point on
